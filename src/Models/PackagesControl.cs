@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -26,8 +27,9 @@ namespace IxtaTia.Models
         {
             if (this._packages == null)
             {
-                string path = Path.Combine(Path.GetDirectoryName(typeof(PackagesControl).Assembly.Location), DATA_FILE_NAME);
-                XElement data = XElement.Load(path);
+                // CodeBase, not Location: the host may run a shadow copy of this assembly.
+                string folder = Path.GetDirectoryName(new Uri(typeof(PackagesControl).Assembly.CodeBase).LocalPath);
+                XElement data = XElement.Load(Path.Combine(folder, DATA_FILE_NAME));
                 var prerequisites = new HashSet<string>(data.Elements(DataNamespace + "WixMbaPrereqInformation")
                     .Select(e => (string)e.Attribute("PackageId")));
 
