@@ -420,7 +420,7 @@ namespace IxtaTia.ViewModels
             }
             this._connectionSuccess = false;
             // The test dialog is modal WPF UI and must run on the application dispatcher thread.
-            IxtaTiaApp.Dispatcher.Invoke(new Action(() => this.ShowTestConnectionPromptAction()));
+            IxtaTiaApp.Dispatcher.Invoke(() => this.ShowTestConnectionPromptAction());
         }
 
 
